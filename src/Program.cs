@@ -26,10 +26,16 @@ namespace DeleteSites
 		static void Main()
 		{
             // Every failure is swallowed so the uninstall never sees an error; an exception thrown
-            // by getIISSites also skips the licence and start menu cleanup.
+            // by getIISSites skips the sites but not the licence and start menu cleanup.
             try
             {
-                getIISSites();
+                try
+                {
+                    getIISSites();
+                }
+                catch (Exception)
+                {
+                }
                 if (websites != null)
                 {
                     if (websites.Length > 0)
@@ -45,12 +51,10 @@ namespace DeleteSites
                                 for (int k = 0; k < Sites.Length; k++)
                                 {
                                     DeleteVirtualDirectory(websites[i], Sites[k]);
-                                    // Home is joined to the registry subkey name with no
+                                    // Home is joined to the registry subkey name with one
                                     // separator, so a name like "/Foo" under a home of
-                                    // "C:\inetpub\wwwroot" gives "C:\inetpub\wwwroot/Foo"; any
-                                    // separator has to come from the stored name or from a
-                                    // trailing backslash on Home.
-                                    DeletePhisicalDirectory(websites[i].Home + Sites[k]);
+                                    // "C:\inetpub\wwwroot" gives "C:\inetpub\wwwroot\Foo".
+                                    DeletePhisicalDirectory(Path.Combine(websites[i].Home, Sites[k].TrimStart('/').Replace('/', Path.DirectorySeparatorChar)));
                                 }
                             }
                         }
@@ -105,12 +109,14 @@ namespace DeleteSites
                     if (deObject != null)
                     {
                         deObject.Parent.Children.Remove(deObject);
+                        deObject.Dispose();
                     }
                 }
                 catch (Exception)
                 {
 
                 }
+                deRoot.Dispose();
 
             }
             catch (Exception ex)
@@ -197,9 +203,12 @@ namespace DeleteSites
                     // Home is the physical folder of the site root, and virtual directory folders
                     // are built from it.
                     tmp.Home = (string)dRoot.Properties["Path"].Value;
+                    dRoot.Dispose();
                     _websites.Add(tmp);
                 }
+                d.Dispose();
             }
+            dE.Dispose();
 
             websites = (IISWebSite[])_websites.ToArray(typeof(IISWebSite));
             _websites.Clear();

@@ -9,7 +9,7 @@ using System.Xml.Linq;
 
 namespace System.DirectoryServices
 {
-    public class DirectoryEntry
+    public class DirectoryEntry : IDisposable
     {
         private XElement node;
         private string path;
@@ -53,6 +53,13 @@ namespace System.DirectoryServices
         public PropertyCollection Properties
         {
             get { return new PropertyCollection(this); }
+        }
+
+        ///<summary>
+        ///ADSI releases its COM object here; this entry holds no handle
+        ///</summary>
+        public void Dispose()
+        {
         }
 
         public object Invoke(string methodName, params object[] args)

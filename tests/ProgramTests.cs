@@ -15,12 +15,13 @@ namespace DeleteSites.Tests
         private const string Application = "Software\\Bravalio\\WebServices\\Application\\2.0";
         private static readonly string Temp = Path.Combine(Path.GetTempPath(), "DeleteSites.Tests." + Guid.NewGuid().ToString("N"));
 
-        // Two sites and a node that is no site; {0} is the folder that holds the sites' homes.
+        // Two sites and a node that is no site; {0} is the folder that holds the sites' homes, and
+        // the second home has no separator at its end.
         private const string Metabase =
             "<IIsComputer Name='localhost'><IIsWebService Name='W3SVC'><IIsFilters Name='Filters' />" +
             "<IIsWebServer Name='1' ServerComment='Default Web Site'><IIsWebVirtualDir Name='ROOT' Path='{0}/www1/'>" +
             "<IIsWebVirtualDir Name='App' /><IIsWebVirtualDir Name='Keep' /></IIsWebVirtualDir></IIsWebServer>" +
-            "<IIsWebServer Name='2' ServerComment='Shop'><IIsWebVirtualDir Name='Root' Path='{0}/www2/'>" +
+            "<IIsWebServer Name='2' ServerComment='Shop'><IIsWebVirtualDir Name='Root' Path='{0}/www2'>" +
             "<IIsWebVirtualDir Name='Shop' /><IIsWebVirtualDir Name='Keep' /></IIsWebVirtualDir></IIsWebServer>" +
             "</IIsWebService></IIsComputer>";
 
@@ -99,7 +100,7 @@ namespace DeleteSites.Tests
             Assert.Equal(new[] { "Default Web Site", "Shop" }, Program.websites.Select(site => site.Name));
             Assert.Equal(new[] { 1, 2 }, Program.websites.Select(site => site.Index));
             Assert.Equal("IIS://localhost/W3SVC/2", Program.websites[1].Path);
-            Assert.Equal(Temp + "/www2/", Program.websites[1].Home);
+            Assert.Equal(Temp + "/www2", Program.websites[1].Home);
         }
 
         [Fact]
